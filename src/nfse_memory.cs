@@ -145,7 +145,7 @@ namespace nfse_memory
 
     public enum EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorEnderecoUF
     {
-        AC, AL, AP, AM, BA, CE, DF, ES, GO, MA, MT, MS, MG, PA, PB, PR, PE, PI, RJ, RN, RS, RO, RR, SC, SP, SE,
+        AC, AL, AP, AM, BA, CE, DF, ES, GO, MA, MT, MS, MG, PA, PB, PR, PE, PI, RJ, RN, RS, RO, RR, SC, SP, SE, TO,
     }
 
     /// <summary>Intermediary data; the plug-in never sends it.</summary>

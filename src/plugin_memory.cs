@@ -859,7 +859,7 @@ namespace plugins
             else if (uf.Equals("SE"))
                 return nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorEnderecoUF.SE;
             else if (uf.Equals("TO"))
-                return nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorEnderecoUF.RO;
+                return nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorEnderecoUF.TO;
             // UF do tipo MG ou padrão:
             else
                 return nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorEnderecoUF.MG;
