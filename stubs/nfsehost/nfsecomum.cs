@@ -13,7 +13,7 @@ namespace nfsecomum
 {
     public static class Log
     {
-        public const string ARQUIVO = "nfse.log";
+        private const string ARQUIVO = "nfse.log";
 
         /// <summary>Appends the line, with the time, to the log file in the working directory.</summary>
         public static void WriteLine(string linha)
