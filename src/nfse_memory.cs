@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 // namespace). Only the members that the plug-in fills are here.
 namespace nfse_memory
 {
-    [XmlRoot(IsNullable = false)]
     public class EnviarLoteRpsEnvio
     {
         public EnviarLoteRpsEnvioLoteRps LoteRps;
