@@ -111,7 +111,8 @@ namespace exemplo
             return envio;
         }
 
-        private static tcIdentificacaoPrestador Prestador(string cnpj)
+        /// <summary>The provider of a consult, by its CNPJ.</summary>
+        public static tcIdentificacaoPrestador Prestador(string cnpj)
         {
             tcIdentificacaoPrestador p = new tcIdentificacaoPrestador();
             p.CpfCnpj = new tcCpfCnpj();

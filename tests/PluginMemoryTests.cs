@@ -60,14 +60,6 @@ namespace tests
             return c;
         }
 
-        private static tcIdentificacaoPrestador Prestador()
-        {
-            tcIdentificacaoPrestador p = new tcIdentificacaoPrestador();
-            p.CpfCnpj = new tcCpfCnpj();
-            p.CpfCnpj.Item = CNPJ;
-            return p;
-        }
-
         /// <summary>The example's lot: RPS 101 for this municipality, RPS 102 for a tomador in Tocantins.</summary>
         private BeltaroEnviarLoteRpsEnvio Lote(string senha = HASH)
         {
@@ -85,7 +77,7 @@ namespace tests
         {
             BeltaroConsultarLoteRpsEnvio envio = new BeltaroConsultarLoteRpsEnvio();
             envio.ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio();
-            envio.ConsultarLoteRpsEnvio.Prestador = Prestador();
+            envio.ConsultarLoteRpsEnvio.Prestador = exemplo.Exemplo.Prestador(CNPJ);
             envio.ConsultarLoteRpsEnvio.Protocolo = protocolo;
             envio.Credenciais = Cred(senha);
             string resposta = "";
@@ -97,7 +89,7 @@ namespace tests
         {
             BeltaroConsultarNfseEnvio envio = new BeltaroConsultarNfseEnvio();
             envio.ConsultarNfseFaixaEnvio = new ConsultarNfseFaixaEnvio();
-            envio.ConsultarNfseFaixaEnvio.Prestador = Prestador();
+            envio.ConsultarNfseFaixaEnvio.Prestador = exemplo.Exemplo.Prestador(CNPJ);
             envio.ConsultarNfseFaixaEnvio.Faixa = new ConsultarNfseFaixaEnvioFaixa();
             envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = numero;
             envio.Credenciais = Cred(HASH);
@@ -181,7 +173,7 @@ namespace tests
             EnviaEProcessa();
             BeltaroConsultarNfseRpsEnvio envio = new BeltaroConsultarNfseRpsEnvio();
             envio.ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio();
-            envio.ConsultarNfseRpsEnvio.Prestador = Prestador();
+            envio.ConsultarNfseRpsEnvio.Prestador = exemplo.Exemplo.Prestador(CNPJ);
             envio.ConsultarNfseRpsEnvio.IdentificacaoRps = new tcIdentificacaoRps();
             envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "0101";
             envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie = "A";
