@@ -359,6 +359,10 @@ namespace plugins
             // "<".
             docResp.LoadXml(resps[0].InnerXml.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&"));
             resps = docResp.GetElementsByTagName("RespostaLoteRps", "*");
+            if (resps == null || resps.Count == 0)
+            {
+                return;
+            }
             // This is a second decoding pass, for payloads escaped twice by the service.
             string respO = resps[0].OuterXml.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&");
 
@@ -503,6 +507,10 @@ namespace plugins
             
             docResp.LoadXml(resps[0].InnerXml.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&"));
             resps = docResp.GetElementsByTagName("RespostaLoteRps", "*");
+            if (resps == null || resps.Count == 0)
+            {
+                return;
+            }
             string respO = resps[0].OuterXml.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&");
 
             respO = respO.Replace("<![CDATA[", "").Replace("]]>", "");
@@ -599,6 +607,10 @@ namespace plugins
             
             docResp.LoadXml(resps[0].InnerXml.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&"));
             resps = docResp.GetElementsByTagName("RespostaLoteRps", "*");
+            if (resps == null || resps.Count == 0)
+            {
+                return;
+            }
             string respO = resps[0].OuterXml.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&");
 
             respO = respO.Replace("<![CDATA[", "").Replace("]]>", "");
