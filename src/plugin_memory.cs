@@ -93,7 +93,7 @@ namespace plugins
             docEnvio.LoadXml(xml);
             // Schema validation runs before anything is sent, so a batch that fails the schema
             // never reaches the service.
-            ValidadorXml.ValidaXML("", "nfse_memory.xsd", docEnvio);
+            ValidadorXml.ValidaXML(NAMESPACE, "nfse_memory.xsd", docEnvio);
             // The validated document is re-serialized, so what is sent is the normalized XML.
             xml = docEnvio.OuterXml;
 
