@@ -395,7 +395,7 @@ namespace plugins
                     // synchronous poll keeps waiting instead of treating it as a rejection.
                     if (resps[0].OuterXml.Contains("Aguarde"))
                     {
-                        respConv.Situacao = (sbyte)2;
+                        respConv.Situacao = 2;
                         respConv.Item = null;
                         break;
                     }
@@ -404,7 +404,7 @@ namespace plugins
                         l.MensagemRetorno = new tcMensagemRetorno[resp.ChildNodes.Count];
                         // A real error list means the batch was processed with errors (Situacao
                         // 3), which ends the synchronous poll.
-                        respConv.Situacao = (sbyte)3;
+                        respConv.Situacao = 3;
                     }
 
                     int j = 0;
@@ -434,7 +434,7 @@ namespace plugins
 
                     // Notes present means the batch was processed successfully (Situacao 4). Only
                     // the first note is converted into a single-item list.
-                    respConv.Situacao = (sbyte)4;
+                    respConv.Situacao = 4;
                     ConsultarLoteRpsRespostaListaNfse listaNfse = new ConsultarLoteRpsRespostaListaNfse();
                     listaNfse.CompNfse = new tcCompNfse[1];
                     listaNfse.CompNfse[0] = new tcCompNfse();
