@@ -333,12 +333,12 @@ namespace plugins
             string numeroRps = f.ReadLine();
             string serieRps = f.ReadLine();
             string tipoRps = f.ReadLine();
-            string tipoMunicipio = f.ReadLine();
+            string codigoMunicipio = f.ReadLine();
             f.Close();
             // The consult call is built by hand rather than through LoteRpsServiceClient.
             // Protocolo, municipality code, user and password go into the body unescaped, so each
             // must already be valid XML text.
-            string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:loterpswsdl\"><soapenv:Header/><soapenv:Body><urn:tm_lote_rps_service.consultarLoteRPS soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><protocolo xsi:type=\"xsd:string\">" + envio.ConsultarLoteRpsEnvio.Protocolo + "</protocolo><codMunicipio xsi:type=\"xsd:string\">" + tipoMunicipio + "</codMunicipio><cnpjPrestador xsi:type=\"xsd:string\">" + envio.Credenciais.Usuario + "</cnpjPrestador><hashValidador xsi:type=\"xsd:string\">" + PegaSenha(envio.Credenciais.Senha) + "</hashValidador></urn:tm_lote_rps_service.consultarLoteRPS></soapenv:Body></soapenv:Envelope>";
+            string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:loterpswsdl\"><soapenv:Header/><soapenv:Body><urn:tm_lote_rps_service.consultarLoteRPS soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><protocolo xsi:type=\"xsd:string\">" + envio.ConsultarLoteRpsEnvio.Protocolo + "</protocolo><codMunicipio xsi:type=\"xsd:string\">" + codigoMunicipio + "</codMunicipio><cnpjPrestador xsi:type=\"xsd:string\">" + envio.Credenciais.Usuario + "</cnpjPrestador><hashValidador xsi:type=\"xsd:string\">" + PegaSenha(envio.Credenciais.Senha) + "</hashValidador></urn:tm_lote_rps_service.consultarLoteRPS></soapenv:Body></soapenv:Envelope>";
             
             Log.WriteLine("ENVELOPE SOAP\r\n" + OcultaSenha(envelope));
 
@@ -452,7 +452,7 @@ namespace plugins
                     w.WriteLine(serieRps);
                     w.WriteLine(tipoRps);
                     w.WriteLine(envio.ConsultarLoteRpsEnvio.Protocolo);
-                    w.WriteLine(tipoMunicipio);
+                    w.WriteLine(codigoMunicipio);
                     w.Close();
                 }
             }
@@ -487,9 +487,9 @@ namespace plugins
             string serieRps = f.ReadLine();
             string tipoRps = f.ReadLine();
             string protocolo = f.ReadLine();
-            string tipoMunicipio = f.ReadLine();
+            string codigoMunicipio = f.ReadLine();
             f.Close();
-            string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:loterpswsdl\"><soapenv:Header/><soapenv:Body><urn:tm_lote_rps_service.consultarLoteRPS soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><protocolo xsi:type=\"xsd:string\">" + protocolo + "</protocolo><codMunicipio xsi:type=\"xsd:string\">" + tipoMunicipio + "</codMunicipio><cnpjPrestador xsi:type=\"xsd:string\">" + envio.Credenciais.Usuario + "</cnpjPrestador><hashValidador xsi:type=\"xsd:string\">" + PegaSenha(envio.Credenciais.Senha) + "</hashValidador></urn:tm_lote_rps_service.consultarLoteRPS></soapenv:Body></soapenv:Envelope>";
+            string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:loterpswsdl\"><soapenv:Header/><soapenv:Body><urn:tm_lote_rps_service.consultarLoteRPS soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><protocolo xsi:type=\"xsd:string\">" + protocolo + "</protocolo><codMunicipio xsi:type=\"xsd:string\">" + codigoMunicipio + "</codMunicipio><cnpjPrestador xsi:type=\"xsd:string\">" + envio.Credenciais.Usuario + "</cnpjPrestador><hashValidador xsi:type=\"xsd:string\">" + PegaSenha(envio.Credenciais.Senha) + "</hashValidador></urn:tm_lote_rps_service.consultarLoteRPS></soapenv:Body></soapenv:Envelope>";
             
             Log.WriteLine("ENVELOPE SOAP\r\n" + OcultaSenha(envelope));
 
@@ -587,9 +587,9 @@ namespace plugins
                         "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
             System.IO.StreamReader f = new System.IO.StreamReader(CaminhoControle(nome));
             string protocolo = f.ReadLine();
-            string tipoMunicipio = f.ReadLine();
+            string codigoMunicipio = f.ReadLine();
             f.Close();
-            string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:loterpswsdl\"><soapenv:Header/><soapenv:Body><urn:tm_lote_rps_service.consultarLoteRPS soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><protocolo xsi:type=\"xsd:string\">" + protocolo + "</protocolo><codMunicipio xsi:type=\"xsd:string\">" + tipoMunicipio + "</codMunicipio><cnpjPrestador xsi:type=\"xsd:string\">" + envio.Credenciais.Usuario + "</cnpjPrestador><hashValidador xsi:type=\"xsd:string\">" + PegaSenha(envio.Credenciais.Senha) + "</hashValidador></urn:tm_lote_rps_service.consultarLoteRPS></soapenv:Body></soapenv:Envelope>";
+            string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:urn=\"urn:loterpswsdl\"><soapenv:Header/><soapenv:Body><urn:tm_lote_rps_service.consultarLoteRPS soapenv:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\"><protocolo xsi:type=\"xsd:string\">" + protocolo + "</protocolo><codMunicipio xsi:type=\"xsd:string\">" + codigoMunicipio + "</codMunicipio><cnpjPrestador xsi:type=\"xsd:string\">" + envio.Credenciais.Usuario + "</cnpjPrestador><hashValidador xsi:type=\"xsd:string\">" + PegaSenha(envio.Credenciais.Senha) + "</hashValidador></urn:tm_lote_rps_service.consultarLoteRPS></soapenv:Body></soapenv:Envelope>";
             
             Log.WriteLine("ENVELOPE SOAP\r\n" + OcultaSenha(envelope));
 
