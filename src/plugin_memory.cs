@@ -699,8 +699,7 @@ namespace plugins
             // The array is sized from QuantidadeRps, not from ListaRps. A count larger than the
             // list throws, and a smaller one silently drops the extra RPSs.
             conv.LoteRps.ListaRps = new nfse_memory.EnviarLoteRpsEnvioLoteRpsRps[orig.LoteRps.QuantidadeRps];
-            int i;
-            for (i = 0; i < orig.LoteRps.QuantidadeRps;i++) {
+            for (int i = 0; i < orig.LoteRps.QuantidadeRps;i++) {
                 conv.LoteRps.ListaRps[i] = new nfse_memory.EnviarLoteRpsEnvioLoteRpsRps();
                 conv.LoteRps.ListaRps[i].InfRps = new nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRps();
                 nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRps destRps = conv.LoteRps.ListaRps[i].InfRps;
@@ -916,8 +915,7 @@ namespace plugins
         private string RetiraAcento(string valor)
         {
             string resultado = string.Empty;
-            char[] array = valor.ToCharArray();
-            foreach(var elemento in array)
+            foreach(var elemento in valor)
             {
                 switch (elemento)
                 {
@@ -1017,8 +1015,7 @@ namespace plugins
         private string TiraCaracterEspecial(string valor)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            char[] array = valor.ToCharArray();
-            foreach (var elemento in array)
+            foreach (var elemento in valor)
                 if (System.Text.RegularExpressions.Regex.IsMatch(elemento.ToString(), "^[a-zA-Z0-9]+$"))
                     sb.Append(elemento);
 
