@@ -799,11 +799,11 @@ namespace plugins
                 }
                 // An empty or missing phone or e-mail becomes a single space, so the element is
                 // still written instead of being left out by the serializer.
-                if (destTom.Telefone == null | destTom.Telefone == "" )
+                if (destTom.Telefone == null || destTom.Telefone == "" )
                 {
                     destTom.Telefone = " ";
                 }
-                if (destTom.Email == null | destTom.Email == "")
+                if (destTom.Email == null || destTom.Email == "")
                 {
                     destTom.Email = " ";
                 }
