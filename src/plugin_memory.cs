@@ -236,8 +236,8 @@ namespace plugins
                 // The default "1" means zero attempts, or no recognised state, ends in the "not
                 // processed" reply.
                 string situacao = "1";
-                int I = 0;
-                while (I < tentativas)
+                int i = 0;
+                while (i < tentativas)
                 {
                     BeltaroConsultarLoteRps(c, url, certificado, ref resposta);
                     // 10 is the length of "<Situacao>". If the tag is missing, IndexOf gives -1,
@@ -255,7 +255,7 @@ namespace plugins
                     // intervalo is in seconds. The wait happens after every unfinished attempt,
                     // including the last one.
                     System.Threading.Thread.Sleep(intervalo * 1000);
-                    I++;
+                    i++;
                 }
 
                 if (situacao.Equals("1") || situacao.Equals("2"))
