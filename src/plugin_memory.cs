@@ -686,8 +686,8 @@ namespace plugins
             // parts are discarded.
             if (orig.LoteRps.Id.Contains(":"))
             {
-                string[] x = orig.LoteRps.Id.Split(':');
-                conv.LoteRps.Id = x[1];
+                string[] partes = orig.LoteRps.Id.Split(':');
+                conv.LoteRps.Id = partes[1];
             }
             else
                 conv.LoteRps.Id = orig.LoteRps.Id;
@@ -710,9 +710,9 @@ namespace plugins
                 tcDadosServico origServ = origNota.Servico;
                 if (origRps.Id.Contains(":"))
                 {
-                    string[] ss = origRps.Id.Split(':');
+                    string[] partes = origRps.Id.Split(':');
                     // The RPS Id must be numeric after the prefix, or int.Parse throws.
-                    destRps.Id = int.Parse(ss[1]);
+                    destRps.Id = int.Parse(partes[1]);
                 }
                 else
                     destRps.Id = int.Parse(origRps.Id);
